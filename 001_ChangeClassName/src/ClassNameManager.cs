@@ -10,6 +10,16 @@ namespace ChangeClassName
 		{
 		}
 
+		// Finalizer-side release: the class holds no unmanaged resource, so there is nothing more to free.
+		private void gf()
+		{
+		}
+
+		~ClassNameManager()
+		{
+			Dispose(false);
+		}
+
 		[HandleProcessCorruptedStateExceptions]
 		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 		{

@@ -5,7 +5,7 @@ using System.Text;
 
 namespace OmapInterface
 {
-    class OMapApiRealize : OMapApi
+    public class OMapApiRealize : OMapApi
     {
         #region 结构体
         [StructLayout(LayoutKind.Sequential)]
@@ -297,6 +297,12 @@ namespace OmapInterface
         }
 
         [StructLayout(LayoutKind.Sequential, Pack = 1)]
+        public struct tagOApiMapTrackV2
+        {
+            public tagOApiMapTrackPointV1[] pMtp;
+        }
+
+        [StructLayout(LayoutKind.Sequential, Pack = 1)]
         public struct tagOPhotoMapPic
         {
 	        public Int64 idPic; //!< 图片序号。0-表示只有纬度经度。4字节对齐
@@ -402,7 +408,7 @@ namespace OmapInterface
             int[] pnU16 //output, *pnU16返回有效数据个数
             )
         {
-            int u8count = strUtf8.Length;
+            int u8count = Encoding.Default.GetByteCount(strUtf8);
             ushort[] wsString;
             byte[] strbyte;
             int i;
@@ -661,7 +667,7 @@ namespace OmapInterface
 	        return needreg;
         }
 
-        public int SendMessageToOmap(int iCmdId, object pData, int nData, Int64 plResult)
+        public int SendMessageToOmap(int iCmdId, object pData, int nData, ref Int64 plResult)
         {
             IntPtr hwndTaget;
             hwndTaget = FindWindow("omapWin", null);
@@ -913,7 +919,7 @@ namespace OmapInterface
         public int GetOmapStatusInfo()
         {
             Int64 ret = 0;
-	        SendMessageToOmap(OMAP_API_CMD_GET_STATUS_INFO, null, 0, ret);
+	        SendMessageToOmap(OMAP_API_CMD_GET_STATUS_INFO, null, 0, ref ret);
             return (int)ret;
         }
 
@@ -1654,20 +1660,20 @@ namespace OmapInterface
         public int SetOmapObject(uint idObj, int iObjType, object pObj, uint idParent, int iPosition)
         {
 	        if(iObjType == 30) 
-		        return SetOmapObject( idObj, new tagOApiObjGroupV1(), idParent, iPosition);
+		        return SetOmapObject( idObj, (tagOApiObjGroupV1)pObj, idParent, iPosition);
 	        if(iObjType == 7) 
-		        return SetOmapObject( idObj, new tagOApiMapSignV1(), idParent, iPosition);
+		        return SetOmapObject( idObj, (tagOApiMapSignV1)pObj, idParent, iPosition);
 	        if(iObjType == 8) 
-		        return SetOmapObject( idObj, new tagOApiMapTrackV1(), idParent, iPosition);
+		        return SetOmapObject( idObj, (tagOApiMapTrackV1)pObj, idParent, iPosition);
 	        if(iObjType == 13) 
-		        return SetOmapObject( idObj, new tagOApiMapShapeV1(), idParent, iPosition);
+		        return SetOmapObject( idObj, (tagOApiMapShapeV1)pObj, idParent, iPosition);
 	        if(iObjType == 11) 
-		        return SetOmapObject( idObj, new tagOApiMapDirectionsV1(), idParent, iPosition);
+		        return SetOmapObject( idObj, (tagOApiMapDirectionsV1)pObj, idParent, iPosition);
             return 0;
 
         }
 
-        public int SendMessagesToOmap(int iCmdId, OMapApiTest.tagOPhotoMapPic[] pData, int nData, int size)
+        public int SendMessagesToOmap(int iCmdId, tagOPhotoMapPic[] pData, int nData, int size)
         {
 	
 	        IntPtr hwndTaget;
