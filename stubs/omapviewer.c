@@ -76,12 +76,13 @@ int main(int argc, char **argv)
         if (fd < 0) continue;
         if (!read_all(fd, head, sizeof head) && !read_all(fd, &dw, sizeof dw) && !read_all(fd, &cb, sizeof cb)
             && cb >= 0 && (data = malloc(cb + 1)) && !read_all(fd, data, cb)) {
+            int app = (int)(dw >> 16), cmd = (int)(dw & 0xFFFF);
             received++;
-            printf("app %d cmd %d bytes %d:", (int)(dw >> 16), (int)(dw & 0xFFFF), cb);
+            printf("app %d cmd %d bytes %d:", app, cmd, cb);
             for (int i = 0; i < cb; i++) printf(" %02x", data[i]);
             printf("\n");
             fflush(stdout);
-            reply = answer(head[0], head[1], (int)(dw >> 16), (int)(dw & 0xFFFF), data, cb);
+            reply = answer(head[0], head[1], app, cmd, data, cb);
             if (write(fd, &reply, sizeof reply) < 0) perror("reply");
         }
         free(data);
