@@ -21,12 +21,14 @@ public class OMapApiRealizeTests
         byte[] buf = new byte[2048];
         Assert.Equal(1, api.GetOmapGroupFromBuf(buf, 10).bAutoLoad);
         Assert.Null(api.GetOmapSignFromBuf(buf, 10).strName);
-        OMapApiRealize.tagOApiMapTrackV1 t = api.GetOmapTrackFromBuf(buf, 10);
-        Assert.Equal(new object[] { 3, (byte)50, 0xFFFF0000 }, new object[] { t.mtd.iLineWidth, t.mtd.iLineAlpha, t.mtd.dwLineClr });
-        OMapApiRealize.tagOApiMapShapeV1 s = api.GetOmapShapeFromBuf(buf, 10);
-        Assert.Equal(new object[] { (byte)1, (byte)50, (byte)50, 0xFF0000FF }, new object[] { s.iLineWidth, s.iLineAlpha, s.iAreaAlpha, s.dwAreaClr });
+        OMapApiRealize.tagOApiMapTrackPointV1[] points;
+        // Colours go as 0xBBGGRR: red is 0x0000FF, blue 0xFF0000.
+        OMapApiRealize.tagOApiMapTrackV1 t = api.GetOmapTrackFromBuf(buf, 10, out points);
+        Assert.Equal(new object[] { 3, (byte)50, 0x0000FFu, null }, new object[] { t.mtd.iLineWidth, t.mtd.iLineAlpha, t.mtd.dwLineClr, points });
+        OMapApiRealize.tagOApiMapShapeV1 s = api.GetOmapShapeFromBuf(buf, 10, out points);
+        Assert.Equal(new object[] { (byte)1, (byte)50, (byte)50, 0xFF0000u }, new object[] { s.iLineWidth, s.iLineAlpha, s.iAreaAlpha, s.dwAreaClr });
         OMapApiRealize.tagOApiMapDirectionsV1 d = api.GetOmapDirFromBuf(buf, 10);
-        Assert.Equal(new object[] { (byte)7, (byte)60 }, new object[] { d.iLineWidth, d.iLineAlpha });
+        Assert.Equal(new object[] { (byte)7, (byte)60, 0x0000FFu }, new object[] { d.iLineWidth, d.iLineAlpha, d.dwLineClr });
         // A sign whose comment length does not match the size it came with.
         int len = Marshal.SizeOf(typeof(OMapApiRealize.tagOApiMapSignV1));
         buf[16 + len] = 5;

@@ -58,6 +58,7 @@ public class SendTests : IClassFixture<Viewer>
     [Fact]
     public void A_restarted_viewer_gets_one_reregistration_and_the_command_again()
     {
+        new OMapApiRealize().CleanOmapTmpObject(); // so this app's first id is not the restarted viewer's 1
         api.GetOmapObject(5, 0);
         viewer.Until(OMAP_API_CMD_GET_OBJ);
         viewer.Start(621);
@@ -65,7 +66,7 @@ public class SendTests : IClassFixture<Viewer>
         byte[] refused = viewer.Next(OMAP_API_CMD_GET_OBJ);
         Viewer.Msg[] m = viewer.Until(OMAP_API_CMD_GET_OBJ).ToArray();
         Assert.Equal(new[] { OMAP_WIN_CMD_REGISTER, OMAP_WIN_CMD_GET_VERSION, OMAP_API_CMD_GET_OBJ }, m.Select(x => x.Cmd));
-        Assert.Equal(refused, m[2].Data);
+        Assert.Equal(new object[] { refused, m[1].App }, new object[] { m[2].Data, m[2].App });
     }
 
     [Fact]
@@ -150,47 +151,72 @@ public class SendTests : IClassFixture<Viewer>
         Assert.Equal(new object[] { s.strName, s.pstrComment, 39.5, 116.25 }, new object[] { back.strName, back.pstrComment, back.lat, back.lng });
     }
 
+    static OMapApiRealize.tagOApiMapTrackPointV1[] Points(int n)
+    {
+        return Enumerable.Range(0, n).Select(i => new OMapApiRealize.tagOApiMapTrackPointV1 { lat = 39.5 + i, lng = 116.25 + i, time = i }).ToArray();
+    }
+
     [Fact]
     public void A_track_and_a_shape_are_sent_with_their_points_and_decoded_back()
     {
+        OMapApiRealize.tagOApiMapTrackPointV1[] back;
         OMapApiRealize.tagOApiMapTrackV1 t = api.NewOmapTrack();
         t.strName = Text("walk", 100);
         t.pstrComment = Text("hello", 5);
         t.nMtp = 3;
-        Assert.Equal(0, api.SetOmapObject(0, t, 0, 0));
+        Assert.Equal(0, api.SetOmapObject(0, t, 0, 0, Points(3)));
         byte[] d = viewer.Next(OMAP_API_CMD_SET_OBJ);
         Header(d, 8, 1, 0, 0);
         int aligned = (Marshal.SizeOf(t) + 4 + 5 + 7) / 8 * 8;
         Assert.Equal(16 + aligned + 3 * 44, d.Length);
-        OMapApiRealize.tagOApiMapTrackV1 tb = api.GetOmapTrackFromBuf(d, d.Length - 16);
+        OMapApiRealize.tagOApiMapTrackV1 tb = api.GetOmapTrackFromBuf(d, d.Length - 16, out back);
         Assert.Equal(new object[] { t.strName, t.pstrComment, 3 }, new object[] { tb.strName, tb.pstrComment, tb.nMtp });
+        Assert.Equal(Points(3), back);
+        t.nMtp = 0;
+        api.SetOmapObject(0, t, 0, 0);
+        d = viewer.Next(OMAP_API_CMD_SET_OBJ);
+        api.GetOmapTrackFromBuf(d, d.Length - 16, out back);
+        Assert.Empty(back);
 
         OMapApiRealize.tagOApiMapShapeV1 s = api.NewOmapShape();
         s.strName = Text("field", 100);
         s.pstrComment = Text("hi", 2);
         s.nMtp = 4;
-        Assert.Equal(0, api.SetOmapObject(0, s, 0, 0));
+        Assert.Equal(0, api.SetOmapObject(0, s, 0, 0, Points(4)));
         d = viewer.Next(OMAP_API_CMD_SET_OBJ);
         Header(d, 13, 1, 0, 0);
-        OMapApiRealize.tagOApiMapShapeV1 sb = api.GetOmapShapeFromBuf(d, d.Length - 16);
+        OMapApiRealize.tagOApiMapShapeV1 sb = api.GetOmapShapeFromBuf(d, d.Length - 16, out back);
         Assert.Equal(new object[] { s.strName, s.pstrComment, 4 }, new object[] { sb.strName, sb.pstrComment, sb.nMtp });
+        Assert.Equal(Points(4), back);
+        s.nMtp = 0;
+        api.SetOmapObject(0, s, 0, 0);
+        d = viewer.Next(OMAP_API_CMD_SET_OBJ);
+        api.GetOmapShapeFromBuf(d, d.Length - 16, out back);
+        Assert.Empty(back);
     }
 
     [Fact]
-    public void A_route_is_sent_with_its_units_and_points_and_decoded_back()
+    public void A_route_is_sent_with_the_callers_units_and_points_and_decoded_back()
     {
         OMapApiRealize.tagOApiMapDirectionsV1 r = api.NewOmapDir();
         r.strName = Text("to work", 100);
-        r.nUnit = 2;
-        Assert.Equal(0, api.SetOmapObject(0, r, 0, 0));
+        r.nUnit = 11;
+        r.dirSrh.mpStart.lat = 39.5;
+        r.dirSrh.mpEnd.lng = 116.25;
+        OMapApiRealize.tagOApiMapDirectionsUnitV1[] units = new OMapApiRealize.tagOApiMapDirectionsUnitV1[11];
+        units[10].strTitle = Text("last", 128);
+        units[10].nLl = 2;
+        OMapApiRealize.tagOApiLatLngV1[] ll = { new OMapApiRealize.tagOApiLatLngV1 { lat = 1.5 }, new OMapApiRealize.tagOApiLatLngV1 { lng = 2.5 } };
+        Assert.Equal(0, api.SetOmapObject(0, r, 0, 0, units, ll));
         byte[] d = viewer.Next(OMAP_API_CMD_SET_OBJ);
         Header(d, 11, 1, 0, 0);
         int aligned = (Marshal.SizeOf(r) + 4 + 7) / 8 * 8;
         int unit = Marshal.SizeOf(typeof(OMapApiRealize.tagOApiMapDirectionsUnitV1));
-        Assert.Equal(16 + aligned + 2 * unit + 40 * 16, d.Length);
-        Assert.Equal(Text("step2", 128), d.Skip(16 + aligned + unit).Take(128));
+        Assert.Equal(16 + aligned + 11 * unit + 2 * 16, d.Length);
+        Assert.Equal(Text("last", 128), d.Skip(16 + aligned + 10 * unit).Take(128));
+        Assert.Equal(new[] { 1.5, 2.5 }, new[] { D(d, d.Length - 32), D(d, d.Length - 8) });
         OMapApiRealize.tagOApiMapDirectionsV1 back = api.GetOmapDirFromBuf(d, d.Length - 16);
-        Assert.Equal(new object[] { r.strName, 2 }, new object[] { back.strName, back.nUnit });
+        Assert.Equal(new object[] { r.strName, 11, 39.5, 116.25 }, new object[] { back.strName, back.nUnit, back.dirSrh.mpStart.lat, back.dirSrh.mpEnd.lng });
     }
 
     [Fact]

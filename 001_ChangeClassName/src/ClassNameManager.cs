@@ -10,7 +10,7 @@ namespace ChangeClassName
 		{
 		}
 
-		// Finalizer-side release: the class holds no unmanaged resource, so there is nothing more to free.
+		// Unmanaged release, run by Dispose() and by the finalizer: the class holds no unmanaged resource, so there is nothing more to free.
 		private void gf()
 		{
 		}
@@ -26,7 +26,8 @@ namespace ChangeClassName
 			if (disposing)
 			{
 				this.ReleaseManaged();
-				// Returns early, so gf runs only when disposing is false.
+				// Dispose suppresses finalization, so the unmanaged release runs here as well.
+				this.gf();
 				return;
 			}
 			this.gf();

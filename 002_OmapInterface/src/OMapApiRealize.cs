@@ -566,6 +566,7 @@ namespace OmapInterface
             // The viewer's reply to the register command is this app's id. 0 means registration
             // failed, and every later send returns -2 until it succeeds.
             M_iAppID = SendMessage(hwndTaget, OMapApiRealize.WM_COPYDATA, OMapApiRealize.OMAP_WIN_API_FLAG, ref data);
+            hObject.Free();
 	        if(M_iAppID != 0)
 	        {
 		        COPYDATASTRUCT data1 = new COPYDATASTRUCT();
@@ -619,10 +620,11 @@ namespace OmapInterface
 	        if(!CmdCheck(iCmdId)) return -3;
 
 	        COPYDATASTRUCT data = new COPYDATASTRUCT();
+	        GCHandle hObject = new GCHandle();
 	        if(pData != null)
 	        {
                 byte[] buf = new byte[nData];
-                GCHandle hObject = GCHandle.Alloc(buf, GCHandleType.Pinned); // 类似于fixed()
+                hObject = GCHandle.Alloc(buf, GCHandleType.Pinned); // 类似于fixed()
                 IntPtr pObject = hObject.AddrOfPinnedObject();
                 Marshal.StructureToPtr(pData, pObject, true);
 
@@ -647,22 +649,24 @@ namespace OmapInterface
 		        ret = 0;
 	        }
 
-	        // On failure the app registers again and resends the same COPYDATASTRUCT once. A
-	        // second failure is dropped unless it is -5 or -6. The viewer's positive reply is
+	        // On failure the app registers again and resends the command once under its new app
+	        // id. A second negative reply is returned as it comes. The viewer's positive reply is
 	        // never returned; success returns 0.
 	        if (ret < 0) // 注册应用后再做
 	        {
 		        M_iAppID = 0;
 		        M_iOmapVer = 0;
 		        RegisterToOmap();
-		        if(M_iAppID == 0) return -2;
-		        if(!CmdCheck(iCmdId)) return -3;
-		        ret = SendMessage(hwndTaget, WM_COPYDATA, OMAP_WIN_API_FLAG, ref data);
-		        if(ret == -5 || ret == -6) needreg = ret;
+		        data.dwData = (IntPtr)((M_iAppID << 16) | iCmdId);
+		        if(M_iAppID == 0) ret = -2;
+		        else if(!CmdCheck(iCmdId)) ret = -3;
+		        else ret = SendMessage(hwndTaget, WM_COPYDATA, OMAP_WIN_API_FLAG, ref data);
+		        if(ret < 0) needreg = ret;
 	        }
+	        if(hObject.IsAllocated) hObject.Free();
 
 	        // The return is 0 for a delivered command, -1 if no viewer window exists, -2 if
-	        // registration failed, -3 if the viewer version rejects the command, or the interrupt
+	        // registration failed, -3 if the viewer version rejects the command, or the negative
 	        // code the viewer sent.
 	        return needreg;
         }
@@ -683,10 +687,11 @@ namespace OmapInterface
 
 	        if(!CmdCheck(iCmdId)) return -3;
 	        COPYDATASTRUCT data = new COPYDATASTRUCT();
+	        GCHandle hObject = new GCHandle();
 	        if(pData != null)
 	        {
                 byte[] buf = new byte[nData];
-                GCHandle hObject = GCHandle.Alloc(buf, GCHandleType.Pinned); // 类似于fixed()
+                hObject = GCHandle.Alloc(buf, GCHandleType.Pinned); // 类似于fixed()
                 IntPtr pObject = hObject.AddrOfPinnedObject();
                 Marshal.StructureToPtr(pData, pObject, true);
 		        data.lpData = pObject;
@@ -711,12 +716,13 @@ namespace OmapInterface
 		        M_iAppID = 0;
 		        M_iOmapVer = 0;
 		        RegisterToOmap();
-		        if(M_iAppID == 0) return -2;
-		        if(!CmdCheck(iCmdId)) return -3;
-		        ret = SendMessage(hwndTaget, WM_COPYDATA, OMAP_WIN_API_FLAG, ref data);
-                plResult = ret;
-		        if(ret == -5 || ret == -6) needreg = ret;
+		        data.dwData = (IntPtr)((M_iAppID << 16) | iCmdId);
+		        if(M_iAppID == 0) ret = -2;
+		        else if(!CmdCheck(iCmdId)) ret = -3;
+		        else plResult = ret = SendMessage(hwndTaget, WM_COPYDATA, OMAP_WIN_API_FLAG, ref data);
+		        if(ret < 0) needreg = ret;
 	        }
+	        if(hObject.IsAllocated) hObject.Free();
 
 	        return needreg;
 
@@ -820,6 +826,7 @@ namespace OmapInterface
             IntPtr ptr = Marshal.AllocHGlobal(len);
             Marshal.Copy(buf, 0, ptr, len); 
             int ret = SendIntptrMessageToOmap(OMAP_API_CMD_DEL_OBJ, ptr, len);
+            Marshal.FreeHGlobal(ptr);
             return ret;
 
         }
@@ -1043,8 +1050,8 @@ namespace OmapInterface
 	        tagOApiMapTrackV1 s = new tagOApiMapTrackV1();
 	        s.mtd.iLineWidth = 3;
 	        s.mtd.iLineAlpha = 50;
-            // ToArgb includes the alpha byte, so pure red is sent as 0xFFFF0000.
-            s.mtd.dwLineClr = (uint)System.Drawing.Color.FromArgb(255, 0, 0).ToArgb();
+            // The viewer takes 0xBBGGRR, so pure red is sent as 0x0000FF.
+            s.mtd.dwLineClr = (uint)System.Drawing.ColorTranslator.ToWin32(System.Drawing.Color.FromArgb(255, 0, 0));
 	        return s;
         }
                 
@@ -1054,16 +1061,16 @@ namespace OmapInterface
             s.iLineAlpha = 50;
             s.iAreaAlpha = 50;
             s.iLineWidth = 1;
-            // Pure blue sent this way is 0xFF0000FF.
-            s.dwLineClr = (uint)System.Drawing.Color.FromArgb(0, 0, 255).ToArgb();
-            s.dwAreaClr = (uint)System.Drawing.Color.FromArgb(0, 0, 255).ToArgb();
+            // Pure blue sent this way is 0xFF0000.
+            s.dwLineClr = (uint)System.Drawing.ColorTranslator.ToWin32(System.Drawing.Color.FromArgb(0, 0, 255));
+            s.dwAreaClr = (uint)System.Drawing.ColorTranslator.ToWin32(System.Drawing.Color.FromArgb(0, 0, 255));
 	        return s;
         }
                 
         public tagOApiMapDirectionsV1 NewOmapDir() 
         {
 	        tagOApiMapDirectionsV1 d = new tagOApiMapDirectionsV1();
-            d.dwLineClr = (uint)System.Drawing.Color.FromArgb(255, 0, 0).ToArgb();
+            d.dwLineClr = (uint)System.Drawing.ColorTranslator.ToWin32(System.Drawing.Color.FromArgb(255, 0, 0));
             d.iLineAlpha = 60;
             d.iLineWidth = 7;
 	        return d;
@@ -1147,9 +1154,10 @@ namespace OmapInterface
             return g;
         }
 
-        public tagOApiMapTrackV1 GetOmapTrackFromBuf(byte[] pBuf, int nBuf)
+        public tagOApiMapTrackV1 GetOmapTrackFromBuf(byte[] pBuf, int nBuf, out tagOApiMapTrackPointV1[] pMtp)
         {
             tagOApiMapTrackV1 g = NewOmapTrack();
+            pMtp = null;
         	int len = Marshal.SizeOf(g);
 	        int comLen = 0;
             byte[] cl = new byte[4];
@@ -1180,21 +1188,26 @@ namespace OmapInterface
 
 	        int rdTpLen = Marshal.SizeOf(tp);
 
-	        // Points are decoded only when the payload ends exactly after nMtp points. Otherwise
-	        // the track comes back without point data.
+	        // Points are decoded into pMtp only when the payload ends exactly after nMtp points.
+	        // Otherwise the track comes back without point data and pMtp is null.
 	        if(nBuf != (llLen + g.nMtp * rdTpLen))
 		        return g;
 
-            byte[] pd1 = new byte[g.nMtp * rdTpLen];
-            Array.Copy(pBuf, llLen + 16, pd1, 0, g.nMtp * rdTpLen);
-            tp = (tagOApiMapTrackPointV1)BytesToStruct(pd1, typeof(tagOApiMapTrackPointV1));
+            byte[] pd1 = new byte[rdTpLen];
+            pMtp = new tagOApiMapTrackPointV1[g.nMtp];
+            for (int i = 0; i < g.nMtp; i++)
+            {
+                Array.Copy(pBuf, llLen + 16 + i * rdTpLen, pd1, 0, rdTpLen);
+                pMtp[i] = (tagOApiMapTrackPointV1)BytesToStruct(pd1, typeof(tagOApiMapTrackPointV1));
+            }
 
 	        return g;
         }
 
-        public tagOApiMapShapeV1 GetOmapShapeFromBuf(byte[] pBuf, int nBuf)
+        public tagOApiMapShapeV1 GetOmapShapeFromBuf(byte[] pBuf, int nBuf, out tagOApiMapTrackPointV1[] pMtp)
         {
             tagOApiMapShapeV1 g = NewOmapShape();
+            pMtp = null;
 	        int len = Marshal.SizeOf(g);
 	        if (nBuf < len + 4)
 	        {
@@ -1230,9 +1243,13 @@ namespace OmapInterface
 	        if(nBuf != (llLen+g.nMtp*rdTpLen))
 		        return g;
 
-            byte[] pd1 = new byte[g.nMtp * rdTpLen];
-            Array.Copy(pBuf, llLen + 16, pd1, 0, g.nMtp * rdTpLen);
-            tp = (tagOApiMapTrackPointV1)BytesToStruct(pd1, typeof(tagOApiMapTrackPointV1));
+            byte[] pd1 = new byte[rdTpLen];
+            pMtp = new tagOApiMapTrackPointV1[g.nMtp];
+            for (int i = 0; i < g.nMtp; i++)
+            {
+                Array.Copy(pBuf, llLen + 16 + i * rdTpLen, pd1, 0, rdTpLen);
+                pMtp[i] = (tagOApiMapTrackPointV1)BytesToStruct(pd1, typeof(tagOApiMapTrackPointV1));
+            }
 
 	        return g;
         }
@@ -1359,7 +1376,7 @@ namespace OmapInterface
             return ret;
         }
 
-        public int SetOmapObject(uint idObj, tagOApiMapTrackV1 pTrack, uint idParent, int iPosition)
+        public int SetOmapObject(uint idObj, tagOApiMapTrackV1 pTrack, uint idParent, int iPosition, tagOApiMapTrackPointV1[] pMtp = null)
         {
 	        if(idObj == 0 && idParent == 0) {
 		        idParent = 1; // 可选参数
@@ -1411,13 +1428,8 @@ namespace OmapInterface
 
             tagOApiMapTrackV2 pTrkUpload = new tagOApiMapTrackV2();
 
-            pTrkUpload.pMtp = new tagOApiMapTrackPointV1[pTrack.nMtp];
-
-            for (int i = 0; i < pTrack.nMtp; i++)
-            {
-		        pTrkUpload.pMtp[i].lat = 40.1122 + i * 0.001;
-		        pTrkUpload.pMtp[i].lng = 116.2223 + i * (i * 0.1) * 0.002;
-            }
+            // The caller's nMtp points; without them, nMtp zero points.
+            pTrkUpload.pMtp = pMtp ?? new tagOApiMapTrackPointV1[pTrack.nMtp];
 
             byte[] rt = new byte[Marshal.SizeOf(tp) * pTrack.nMtp];
             for (int i = 0; i < pTrack.nMtp; i++)
@@ -1438,7 +1450,7 @@ namespace OmapInterface
             return ret;
         }
 
-        public int SetOmapObject(uint idObj, tagOApiMapShapeV1 pShape, uint idParent, int iPosition)
+        public int SetOmapObject(uint idObj, tagOApiMapShapeV1 pShape, uint idParent, int iPosition, tagOApiMapTrackPointV1[] pMtp = null)
         {
 	        if(idObj == 0 && idParent == 0) {
 		        idParent = 1; // 可选参数
@@ -1481,13 +1493,7 @@ namespace OmapInterface
 	        if(comLen > 0) Array.Copy(pShape.pstrComment, 0, buf, allsize - pShape.nMtp * Marshal.SizeOf(tp) - comLen - llAdd, comLen);
 
             tagOApiMapShapeV2 pTrkUpload = new tagOApiMapShapeV2();
-            pTrkUpload.pMtp = new tagOApiMapTrackPointV1[pShape.nMtp];
-
-            for (int i = 0; i < pShape.nMtp; i++)
-            {
-                pTrkUpload.pMtp[i].lat = 40.1122 + i * 0.001;
-                pTrkUpload.pMtp[i].lng = 116.2223 + i * (i * 0.1) * 0.002;
-            }
+            pTrkUpload.pMtp = pMtp ?? new tagOApiMapTrackPointV1[pShape.nMtp];
 
             byte[] rt = new byte[Marshal.SizeOf(tp) * pShape.nMtp];
             for (int i = 0; i < pShape.nMtp; i++)
@@ -1510,7 +1516,7 @@ namespace OmapInterface
             return ret;
         }
 
-        public int SetOmapObject(UInt32 idObj, tagOApiMapDirectionsV1 pDir, UInt32 idParent, int iPosition)
+        public int SetOmapObject(UInt32 idObj, tagOApiMapDirectionsV1 pDir, UInt32 idParent, int iPosition, tagOApiMapDirectionsUnitV1[] pUnit = null, tagOApiLatLngV1[] llList = null)
         {
 	        if(idObj == 0 && idParent == 0) {
 		        idParent = 1; // 可选参数
@@ -1529,60 +1535,9 @@ namespace OmapInterface
             tagOApiMapDirectionsUnitV1 pd = new tagOApiMapDirectionsUnitV1();
             tagOApiMapDirectionsV2 dirs = new tagOApiMapDirectionsV2();
             tagOApiMapDirectionsUnitV2 up = new tagOApiMapDirectionsUnitV2();
-            Random rand = new Random();
-            dirs.pUnit = new tagOApiMapDirectionsUnitV1[pDir.nUnit];
-
-	        double lat = 40.1;
-	        double lng = 116.1;
-            pDir.dirSrh.iDirMode = 0; 
-            pDir.dirSrh.mpStart.lat = 40.099;
-            pDir.dirSrh.mpStart.lng = 116.099;
-            // The shared point list holds 200 entries and each unit fills 20 of them starting at
-            // 20 × index. At most 10 units fit.
-            up.llList = new tagOApiLatLngV1[200];
-
-	        for (int i = 0; i < pDir.nUnit; i ++) {
-
-                dirs.pUnit[i].strTitle = Encoding.Default.GetBytes(("step" + (i + 1)).Trim().PadRight(128, '\0'));
-
-		        if(i == 0) {
-			        byte[] aLen0 = new byte[128];
-			        aLen0 = Encoding.Default.GetBytes("substep1".Trim().PadRight(128, '\0'));
-			        byte[] aLen1 = new byte[128];
-			        aLen1 = Encoding.Default.GetBytes("substep2".Trim().PadRight(128, '\0'));
-
-                    // The subtitles are 10 rows of 128 bytes, matching the 1280-byte fixed array
-                    // in the unit struct.
-                    dirs.pUnit[i].strSubTitle = new byte[10, 128];
-
-			        for(int j=0; j<2; j++)
-                        for(int k=0; k<128; k++)
-                        {
-			                if(j == 0)
-				                dirs.pUnit[i].strSubTitle[j,k] = aLen0[k];
-                            else
-				                dirs.pUnit[i].strSubTitle[j,k] = aLen1[k];
-                        } 
-                        
-                    dirs.pUnit[i].nSubCount = 2;
-		        }
-		       
-                dirs.pUnit[i].nLl = 20;
-                int stepLat = rand.Next() % 10 + 1;
-                int stepLng = rand.Next() % 10 + 1;
-
-		        for (int j = 0; j < dirs.pUnit[i].nLl; ++j) {
-
-			        if(j > 0) {
-				        lat += stepLat / 1000d;
-				        lng += stepLng / 1000d;
-			        }
-			        up.llList[20 * i + j].lat = lat;
-			        up.llList[20 * i + j].lng = lng;
-		        }
-	        }
-	        pDir.dirSrh.mpEnd.lat = lat;
-	        pDir.dirSrh.mpEnd.lng = lng;
+            // The caller's units, and all their bend points back to back; start and end stay the caller's.
+            dirs.pUnit = pUnit ?? new tagOApiMapDirectionsUnitV1[pDir.nUnit];
+            up.llList = llList;
 
 	        if(pDir.pstrComment != null) {
 		        comLen = pDir.pstrComment.Length;
@@ -1734,11 +1689,13 @@ namespace OmapInterface
 		        M_iAppID = 0;
 		        M_iOmapVer = 0;
 		        RegisterToOmap();
-		        if(M_iAppID == 0) return -2;
-		        if(!CmdCheck(iCmdId)) return -3;
-		        ret = SendMessage(hwndTaget, WM_COPYDATA, OMAP_WIN_API_FLAG, ref data);
-		        if(ret == -5 || ret == -6) needreg = ret;
+		        data.dwData = (IntPtr)((M_iAppID << 16) | iCmdId);
+		        if(M_iAppID == 0) ret = -2;
+		        else if(!CmdCheck(iCmdId)) ret = -3;
+		        else ret = SendMessage(hwndTaget, WM_COPYDATA, OMAP_WIN_API_FLAG, ref data);
+		        if(ret < 0) needreg = ret;
 	        }
+	        Marshal.FreeHGlobal(data.lpData);
 	        return needreg;
         
         }
@@ -1771,7 +1728,8 @@ namespace OmapInterface
 
 	        int needreg = 0;
 	        // Here -5 and -6 are returned to the caller as-is and are not treated as a need to
-	        // re-register. Any other negative reply triggers one re-register and resend.
+	        // re-register. Any other negative reply triggers one re-register and resend, whose
+	        // negative reply is returned as it comes.
 	        if(ret == -5 || ret == -6)
 	        {
 		        needreg = ret;
@@ -1783,10 +1741,11 @@ namespace OmapInterface
 		        M_iAppID = 0;
 		        M_iOmapVer = 0;
 		        RegisterToOmap();
+		        data.dwData = (IntPtr)((M_iAppID << 16) | iCmdId);
 		        if(M_iAppID == 0) return -2;
 		        if(!CmdCheck(iCmdId)) return -3;
 		        ret = SendMessage(hwndTaget, WM_COPYDATA, OMAP_WIN_API_FLAG, ref data);
-		        if(IS_OMAP_API_INTERRUPT_ERR(ret)) needreg = ret;
+		        if(ret < 0) needreg = ret;
 	        }
 	        return needreg;
         }
