@@ -11,7 +11,7 @@ namespace ChangeClassName
 		}
 
 		// Unmanaged release, run by Dispose() and by the finalizer: the class holds no unmanaged resource, so there is nothing more to free.
-		private void gf()
+		private void ReleaseUnmanaged()
 		{
 		}
 
@@ -27,10 +27,10 @@ namespace ChangeClassName
 			{
 				this.ReleaseManaged();
 				// Dispose suppresses finalization, so the unmanaged release runs here as well.
-				this.gf();
+				this.ReleaseUnmanaged();
 				return;
 			}
-			this.gf();
+			this.ReleaseUnmanaged();
 		}
 
 		public void Dispose()
