@@ -556,7 +556,7 @@ namespace OmapInterface
 
 	        COPYDATASTRUCT data = new COPYDATASTRUCT();
 	        data.dwData = (IntPtr)OMapApiRealize.OMAP_WIN_CMD_REGISTER;
-            data.cbData = 24;
+            data.cbData = cb;
             
             GCHandle hObject = GCHandle.Alloc(className, GCHandleType.Pinned); // 类似于fixed()
             IntPtr pObject = hObject.AddrOfPinnedObject();
@@ -589,10 +589,10 @@ namespace OmapInterface
             if(M_iOmapVer < 621) {
 		        switch(iCmdId)
 		        {
-            case 20007:
-            case 20100:
-            case 20101:
-            case 20102:
+            case OMAP_API_CMD_SET_BTN:
+            case OMAP_API_CMD_GET_MAP_DATA:
+            case OMAP_API_CMD_SET_SYS_COOR_POINT:
+            case OMAP_API_CMD_GET_SYS_COOR_INFO:
 			        return false;
 		        default:
 			        break;
@@ -1730,7 +1730,7 @@ namespace OmapInterface
 	        // Here -5 and -6 are returned to the caller as-is and are not treated as a need to
 	        // re-register. Any other negative reply triggers one re-register and resend, whose
 	        // negative reply is returned as it comes.
-	        if(ret == -5 || ret == -6)
+	        if(IS_OMAP_API_INTERRUPT_ERR(ret))
 	        {
 		        needreg = ret;
 		        ret = 0;
