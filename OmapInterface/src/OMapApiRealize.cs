@@ -420,7 +420,7 @@ namespace OmapInterface
 	        for (i = 0, l = 0; l < u8count; l ++)
 	        {
 			    if(strbyte[l] == 0) break;
-			    if(strbyte[l] < 0x80) wsString[i ++] = (ushort)(strbyte[l]);
+			    if(strbyte[l] < 0x80) wsString[i ++] = strbyte[l];
 			    else if(strbyte[l] >= 0xC0 && strbyte[l] < 0xE0)
 			    {
 				    if (l >= u8count - 1) break;
@@ -778,8 +778,7 @@ namespace OmapInterface
             tagOApiObjectOptHdr hdr = OApiNewOptHdr(0);
             // Parent id 0 is sent as 1, the same default parent used when creating objects.
             hdr.idObj = idParent == 0 ? 1 : idParent;
-            int ret = SendMessageToOmap(OMAP_API_CMD_GET_OBJ_LIST, hdr, Marshal.SizeOf(hdr));
-            return ret;
+            return SendMessageToOmap(OMAP_API_CMD_GET_OBJ_LIST, hdr, Marshal.SizeOf(hdr));
         }
 
         public int GetOmapObject(uint idObj, byte bLlType)
@@ -788,8 +787,7 @@ namespace OmapInterface
 	        hdr.idObj = idObj;
 	        // The viewer returns the object in the coordinate type given here.
 	        hdr.bLlType = bLlType; //!< 回传坐标类型。0-百度，1-火星，2=WGS-84，128-相对坐标
-	       int ret = SendMessageToOmap(OMAP_API_CMD_GET_OBJ, hdr, Marshal.SizeOf(hdr));
-           return ret;
+	        return SendMessageToOmap(OMAP_API_CMD_GET_OBJ, hdr, Marshal.SizeOf(hdr));
         }
 
         /// <summary>
@@ -810,10 +808,9 @@ namespace OmapInterface
 	        int len = Marshal.SizeOf(hdr) + nId * 4;
             byte[] buf = new byte[len];
             byte[] data = new byte[nId * 4];
-            byte[] b = new byte[4];
             for (int i = 0; i < nId; i++)
             {
-                b = BitConverter.GetBytes(pidList[i]);
+                byte[] b = BitConverter.GetBytes(pidList[i]);
                 Array.Copy(b, 0, data, i * 4, 4);
             }
 
@@ -1285,7 +1282,6 @@ namespace OmapInterface
 		        g.pstrComment = com;
 	        } else g.pstrComment = null;
 
-	        int rdGLen = llUnitLen + g.nUnit * Marshal.SizeOf(typeof(tagOApiMapDirectionsUnitV1));
 	        return g;
         }
         #endregion 成员函数        
@@ -1307,7 +1303,7 @@ namespace OmapInterface
 	        hdr.iType = 30;
 	        hdr.iVersion = 101;
             // The position argument travels in the header's ret field.
-            hdr.ret = (int)iPosition;
+            hdr.ret = iPosition;
             int len = Marshal.SizeOf(hdr) + Marshal.SizeOf(pGroup);
             byte[] buf = new byte[len]; 
 
@@ -1351,7 +1347,7 @@ namespace OmapInterface
 	        hdr.idParent = idParent;
 	        hdr.iType = 7;
 	        hdr.iVersion = 101;
-            hdr.ret = (int)iPosition;
+            hdr.ret = iPosition;
 
             byte[] buf = new byte[allLen]; 
             byte[] data = BitConverter.GetBytes(comLen);
@@ -1404,7 +1400,7 @@ namespace OmapInterface
 	        hdr.idParent = idParent;
 	        hdr.iType = 8;
 	        hdr.iVersion = 101;
-            hdr.ret = (int)iPosition;
+            hdr.ret = iPosition;
 
             byte[] buf = new byte[allsize];
 	
@@ -1475,7 +1471,7 @@ namespace OmapInterface
 	        hdr.idParent = idParent;
 	        hdr.iType = 13;
 	        hdr.iVersion = 101;
-            hdr.ret = (int)iPosition;
+            hdr.ret = iPosition;
 
             byte[] data = BitConverter.GetBytes(comLen);
 
@@ -1529,7 +1525,7 @@ namespace OmapInterface
 	        hdr.idParent = idParent;
 	        hdr.iType = 11;
 	        hdr.iVersion = 101;
-            hdr.ret = (int)iPosition;
+            hdr.ret = iPosition;
 
             tagOApiLatLngV1 dp = new tagOApiLatLngV1();
             tagOApiMapDirectionsUnitV1 pd = new tagOApiMapDirectionsUnitV1();
@@ -1652,10 +1648,9 @@ namespace OmapInterface
                 // takes nData / size bytes. For example, three photo records of 36 packed bytes
                 // give nData 108.
                 int len = nData / size;
-                int cb = size;
                 byte[] buf = new byte[nData];
 
-                for (int i = 0; i < cb; i++)
+                for (int i = 0; i < size; i++)
                 {
                     IntPtr p = Marshal.AllocHGlobal(len);
                     Marshal.StructureToPtr(pData[i], p, true);
