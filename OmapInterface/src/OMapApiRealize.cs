@@ -890,9 +890,9 @@ namespace OmapInterface
         {
             tagOMapBtnInfo bi = new tagOMapBtnInfo();
 	        int biLen = Marshal.SizeOf(bi);
-	        tagOApiObjectOptHdr ptr = OApiNewOptHdr(biLen);
+	        tagOApiObjectOptHdr hdr = OApiNewOptHdr(biLen);
 	        bi.iAdd = iAdd;
-	        int len = Marshal.SizeOf(ptr) + biLen;
+	        int len = Marshal.SizeOf(hdr) + biLen;
             byte[] buf = new byte[len];
             
             // The tip is cut to 256 bytes, the fixed size of strTip.
@@ -901,9 +901,9 @@ namespace OmapInterface
                 Array.Copy(strTip, bi.strTip, Math.Min(strTip.Length, 256));
             }
 
-            IntPtr p = Marshal.AllocHGlobal(Marshal.SizeOf(ptr));
-            Marshal.StructureToPtr(ptr, p, true);
-            Marshal.Copy(p, buf, 0, Marshal.SizeOf(ptr));
+            IntPtr p = Marshal.AllocHGlobal(Marshal.SizeOf(hdr));
+            Marshal.StructureToPtr(hdr, p, true);
+            Marshal.Copy(p, buf, 0, Marshal.SizeOf(hdr));
             Marshal.FreeHGlobal(p);
 
             IntPtr bip = Marshal.AllocHGlobal(Marshal.SizeOf(bi));
@@ -912,10 +912,10 @@ namespace OmapInterface
             Marshal.FreeHGlobal(bip);
 
              //将buf的内容复制到指针固定的内存中
-            IntPtr ptr2 = Marshal.AllocHGlobal(len);
-            Marshal.Copy(buf, 0, ptr2, len);
-            int rep = SendIntptrMessageToOmap(OMAP_API_CMD_SET_BTN, ptr2, len);
-            Marshal.FreeHGlobal(ptr2);
+            IntPtr ptr = Marshal.AllocHGlobal(len);
+            Marshal.Copy(buf, 0, ptr, len);
+            int rep = SendIntptrMessageToOmap(OMAP_API_CMD_SET_BTN, ptr, len);
+            Marshal.FreeHGlobal(ptr);
 
             return rep;
         }
