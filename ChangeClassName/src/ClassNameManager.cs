@@ -26,10 +26,8 @@ namespace ChangeClassName
 			if (disposing)
 			{
 				this.ReleaseManaged();
-				// Dispose suppresses finalization, so the unmanaged release runs here as well.
-				this.ReleaseUnmanaged();
-				return;
 			}
+			// Dispose suppresses finalization, so the unmanaged release runs on both paths.
 			this.ReleaseUnmanaged();
 		}
 
