@@ -1092,6 +1092,22 @@ namespace OmapInterface
             }
         }
 
+        /// <summary>
+        /// The nMtp points of a track or shape, back to back from byte at of pBuf.
+        /// </summary>
+        private static tagOApiMapTrackPointV1[] GetOmapTrackPointsFromBuf(byte[] pBuf, int at, int nMtp)
+        {
+            int rdTpLen = Marshal.SizeOf(typeof(tagOApiMapTrackPointV1));
+            byte[] pd1 = new byte[rdTpLen];
+            tagOApiMapTrackPointV1[] pMtp = new tagOApiMapTrackPointV1[nMtp];
+            for (int i = 0; i < nMtp; i++)
+            {
+                Array.Copy(pBuf, at + i * rdTpLen, pd1, 0, rdTpLen);
+                pMtp[i] = (tagOApiMapTrackPointV1)BytesToStruct(pd1, typeof(tagOApiMapTrackPointV1));
+            }
+            return pMtp;
+        }
+
         public tagOApiObjGroupV1 GetOmapGroupFromBuf(byte[] pBuf, int nBuf)
         {
             tagOApiObjGroupV1 t = NewOmapGroup();
@@ -1190,13 +1206,7 @@ namespace OmapInterface
 	        if(nBuf != (llLen + g.nMtp * rdTpLen))
 		        return g;
 
-            byte[] pd1 = new byte[rdTpLen];
-            pMtp = new tagOApiMapTrackPointV1[g.nMtp];
-            for (int i = 0; i < g.nMtp; i++)
-            {
-                Array.Copy(pBuf, llLen + 16 + i * rdTpLen, pd1, 0, rdTpLen);
-                pMtp[i] = (tagOApiMapTrackPointV1)BytesToStruct(pd1, typeof(tagOApiMapTrackPointV1));
-            }
+            pMtp = GetOmapTrackPointsFromBuf(pBuf, llLen + 16, g.nMtp);
 
 	        return g;
         }
@@ -1240,13 +1250,7 @@ namespace OmapInterface
 	        if(nBuf != (llLen+g.nMtp*rdTpLen))
 		        return g;
 
-            byte[] pd1 = new byte[rdTpLen];
-            pMtp = new tagOApiMapTrackPointV1[g.nMtp];
-            for (int i = 0; i < g.nMtp; i++)
-            {
-                Array.Copy(pBuf, llLen + 16 + i * rdTpLen, pd1, 0, rdTpLen);
-                pMtp[i] = (tagOApiMapTrackPointV1)BytesToStruct(pd1, typeof(tagOApiMapTrackPointV1));
-            }
+            pMtp = GetOmapTrackPointsFromBuf(pBuf, llLen + 16, g.nMtp);
 
 	        return g;
         }
